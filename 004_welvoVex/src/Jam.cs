@@ -1,14 +1,18 @@
 /*
  * Extension methods that take the last or first characters of a string, returning the input
  * unchanged when it is null, empty or no longer than asked, and a helper that appends a backslash
- * to folder paths.
+ * to folder paths; also reads a text from an http address and gives a file's MD5 checksum.
  */
 using System;
+using System.IO;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
 
 
 namespace welvoVex
 {
-    static class Jam
+    public static class Jam
     {
 
         /// <summary>
@@ -43,7 +47,7 @@ namespace welvoVex
 
 
 
-        public static String IO_Path_AddBackslash(String path)
+        public static String IO_Path_AddBackslash(this String path)
         {
             if (path == null)
             {
@@ -65,7 +69,27 @@ namespace welvoVex
             return path;
         }
 
+        /// <summary>
+        /// Returns the text found at an http address.
+        /// </summary>
+        public static async Task<String> GetTextFileFromHttpAsync(String url)
+        {
+            using (var client = new HttpClient())
+            {
+                return await client.GetStringAsync(url);
+            }
+        }
 
+        /// <summary>
+        /// The file's MD5 as lower-case hex, the form md5sum prints.
+        /// </summary>
+        public static String FileCheckSum(String fileName)
+        {
+            using (var stream = File.OpenRead(fileName))
+            {
+                return Convert.ToHexStringLower(MD5.HashData(stream));
+            }
+        }
 
     }  // class ends
 

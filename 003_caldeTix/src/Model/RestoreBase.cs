@@ -11,7 +11,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using quaveria = garmeVex.Jam;
+using quaveria = welvoVex.Jam;
 using quaveriaSql;
 using garmeVex;
 using garmeVex.ViewModel.Jam;
@@ -33,7 +33,7 @@ namespace caldeTix.Model {
 
         public RestoreBase(string filePath, string fileName) {
             // If fileName is rooted, Path.Combine returns it unchanged and filePath is ignored.
-            filePath = garmeVex.Jam.IO_Path_AddBackslash(filePath);
+            filePath = welvoVex.Jam.IO_Path_AddBackslash(filePath);
             this.FullFileName = Path.Combine(filePath, fileName);
 
             // Must come after FullFileName is set, since DefaultBaseName reads it:
@@ -92,11 +92,11 @@ namespace caldeTix.Model {
                 else {
                     String result = this.BaseName;
 
-                    if (garmeVex.Jam.Left(result, 1) != "[") {
+                    if (welvoVex.Jam.Left(result, 1) != "[") {
                         result = "[" + result;
                     }
 
-                    if (garmeVex.Jam.Right(result, 1) != "]") {
+                    if (welvoVex.Jam.Right(result, 1) != "]") {
                         result = result + "]";
                     }
 
@@ -129,7 +129,7 @@ namespace caldeTix.Model {
                 // Recomputed from FullFileName on every read, e.g. "D:\Bak\Sales.bak" gives
                 // "D:\Bak" before the backslash is added.
                 String result = Path.GetDirectoryName(this.FullFileName);
-                result = garmeVex.Jam.IO_Path_AddBackslash(result);
+                result = welvoVex.Jam.IO_Path_AddBackslash(result);
                 return result;
             }
         }

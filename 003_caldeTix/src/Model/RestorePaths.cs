@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using quaveria = garmeVex.Jam;
+using quaveria = welvoVex.Jam;
 using quaveriaSql;
 using garmeVex.ViewModel.Jam;
 
@@ -241,7 +241,7 @@ namespace caldeTix.Model {
                         int len1 = len / 2;
                         int len2 = len - len1;
 
-                        item.Description += ": " + garmeVex.Jam.Left(item.Path, len1) + "  ...  " + garmeVex.Jam.Right(item.Path, len2);
+                        item.Description += ": " + welvoVex.Jam.Left(item.Path, len1) + "  ...  " + welvoVex.Jam.Right(item.Path, len2);
                     }
                 }
             }

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using garmeVex;
 using garmeVex.ViewModel.Jam;
+using welvoVex;
 
 namespace beldeVia.Model
 {
@@ -101,11 +102,11 @@ namespace beldeVia.Model
 
                     if (VersionCurrent.AllowUse == VersionInfoAllowUse.No)
                     {
-                        State = UpdateState.UpdateMandatory;
+                        State = UpdateState.FindYesStrongly;
                     }
                     else
                     {
-                        State = UpdateState.UpdateAvailable;
+                        State = UpdateState.FindYes;
                     }
                 }
             }

@@ -4,7 +4,7 @@
  * on messages whose Sender is its current DataContext. A close notice stores true, false or null
  * in CustomDialogResult and closes the window. ShowModalDialog shows the window modally and
  * returns that value once ShowDialog returns. Message notices are shown through Msg and marked
- * processed.
+ * processed. The commands of its DataContext's CommandSink are added to its CommandBindings.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -49,6 +49,7 @@ namespace garmeVex.View.Jam
             // Registration happens before any DataContext is set. That works because the handlers
             // read DataContext only when a message is delivered.
             MessengerRegisterHelper();
+            DataContextChanged += (sender, e) => UcBaseView.BindCommandSink(CommandBindings, e.NewValue);
         }
 
         #endregion Constructor
