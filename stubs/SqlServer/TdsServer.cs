@@ -47,11 +47,7 @@ namespace SqlServerStandIn
                 {
                     client = _listener.AcceptTcpClient();
                 }
-                catch (SocketException)
-                {
-                    return;
-                }
-                catch (ObjectDisposedException)
+                catch (Exception e) when (e is SocketException || e is InvalidOperationException)
                 {
                     return;
                 }
