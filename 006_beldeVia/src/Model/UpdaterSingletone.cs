@@ -49,11 +49,19 @@ namespace beldeVia.Model
 
         private Version _ver;
 
+        private Update _update;
+
 
         #region PubLic Interface
 
         public void Init(string httpPath, string appName, string appFullFileName, int appVer1, int appVer2, int appVer3)
-        {}
+        {
+            _appName = appName;
+            _appFullFileName = appFullFileName;
+            _ver = new Version(appVer1, appVer2, appVer3);
+            _update = new Update(new AppInfo(_appName, _appFullFileName, new AppVersion(appVer1, appVer2, appVer3, 0)), httpPath);
+            VersionInfoFullFileName = _update.VersionInfoHttpPathFull;
+        }
 
         public void Init(string httpPath, string appName, string appFullFileName, Version ver)
         {
@@ -62,12 +70,18 @@ namespace beldeVia.Model
 
         public async Task<DateTime> CheckUpdateAsync(bool allowBetaVersions)
         {
-            throw new Exception("Sorry, this void is commented");
+            await _update.TryFindUpdateAsync(allowBetaVersions, 0);
+            VersionIntoText = _update.VersionIntoText;
+            AppVersionCurrent = _update.VersionCurrent;
+            AppVersionForUpdate = _update.VersionForUpdate;
+            LastDateCheckUpdate = DateTime.Now;
+            return LastDateCheckUpdate;
         }
 
         public void LoadUpdate()
         {
-            throw new Exception("Sorry, this void is commented");
+            LoadedUpdateFullFileName = _update.UpdateFile;
+            _update.TryDownloadAsync(0);
         }
         #endregion
 
