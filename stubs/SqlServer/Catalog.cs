@@ -51,7 +51,7 @@ namespace SqlServerStandIn
                 var backup = JsonSerializer.Deserialize<BackupFile>(File.ReadAllText(fileName), Json);
                 return backup.StandInBackup == 1 ? backup.Sets.OrderBy(s => s.Position).Last().Database : null;
             }
-            catch (Exception e) when (e is JsonException || e is NullReferenceException || e is InvalidOperationException)
+            catch (Exception e) when (e is JsonException || e is InvalidOperationException)
             {
                 return null;
             }
