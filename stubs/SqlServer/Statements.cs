@@ -106,6 +106,16 @@ namespace SqlServerStandIn
             return Path(path).Split('/').Last();
         }
 
+        private static Answer NoDatabase(Answer answer, string name)
+        {
+            return answer.Error(911, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
+        }
+
+        private static Answer NotABackup(Answer answer, string fileName)
+        {
+            return answer.Error(3241, "The media family on device '" + fileName + "' is incorrectly formed. SQL Server cannot process this media family.");
+        }
+
         private static Answer DefaultPaths(Catalog catalog, Answer answer)
         {
             string data, log, backup;
@@ -150,7 +160,7 @@ namespace SqlServerStandIn
             var database = catalog.Find(name);
             if (database == null)
             {
-                return answer.Error(911, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
+                return NoDatabase(answer, name);
             }
             var indexes = new ResultSet(("TableSchema", 'n'), ("TableId", 'i'), ("TableName", 'n'), ("IndexId", 'i'),
                 ("IndexName", 'n'), ("IndexType", 'n'), ("SizeKb", 'b'), ("Fragmentation", 'f'));
@@ -167,12 +177,12 @@ namespace SqlServerStandIn
             var database = catalog.Find(name);
             if (database == null)
             {
-                return answer.Error(911, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.")
+                return NoDatabase(answer, name)
                     .Error(3013, "BACKUP DATABASE is terminating abnormally.");
             }
             if (File.Exists(fileName) && Catalog.ReadBackup(fileName) == null)
             {
-                return answer.Error(3241, "The media family on device '" + fileName + "' is incorrectly formed. SQL Server cannot process this media family.")
+                return NotABackup(answer, fileName)
                     .Error(3013, "BACKUP DATABASE is terminating abnormally.");
             }
             try
@@ -211,7 +221,7 @@ namespace SqlServerStandIn
             var backup = Catalog.ReadBackup(fileName);
             if (backup == null)
             {
-                return answer.Error(3241, "The media family on device '" + fileName + "' is incorrectly formed. SQL Server cannot process this media family.")
+                return NotABackup(answer, fileName)
                     .Error(3013, "RESTORE HEADERONLY is terminating abnormally.");
             }
 
@@ -251,10 +261,11 @@ namespace SqlServerStandIn
                 catalog.RunningRestores.Remove(progress);
             }
 
+            var old = catalog.Find(name);
             var restored = new Database
             {
                 Name = name,
-                Id = catalog.Find(name)?.Id ?? catalog.Databases.Select(d => d.Id).DefaultIfEmpty(0).Max() + 1,
+                Id = old?.Id ?? catalog.Databases.Select(d => d.Id).DefaultIfEmpty(0).Max() + 1,
                 Indexes = backup.Indexes,
                 Files = backup.Files.Select((f, i) => new DatabaseFile
                 {
@@ -264,7 +275,6 @@ namespace SqlServerStandIn
                     PhysicalName = (f.Type.Equals("LOG", StringComparison.OrdinalIgnoreCase) ? pathLdf : pathMdf) + names[i],
                 }).ToList(),
             };
-            var old = catalog.Find(name);
             if (old == null)
             {
                 catalog.Databases.Add(restored);
