@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using welvoVex;
 using Xunit;
 
@@ -25,8 +26,15 @@ namespace Tests
             Assert.Contains(@"SET @SQL='RESTORE DATABASE [a''b] FROM DISK = N''C:\O''''Brien.bak'' WITH FILE", restore);
             Assert.Contains(@"EXEC ('RESTORE HEADERONLY FROM DISK = N''C:\O''''Brien.bak''')", restore);
             Assert.Contains("WHERE eb.Name<>'a''b'", restore);
-            Assert.Contains(@"TO N''D:\data\'+@PhysicalName", restore);
-            Assert.Contains(@"TO N''E:\log\'+@PhysicalName", restore);
+            Assert.Contains(@"TO N''D:\data\'+REPLACE(@PhysicalName", restore);
+            Assert.Contains(@"MOVE N'''+REPLACE(@LogicalName,'''','''''')+''' TO N''E:\log\'+REPLACE(@PhysicalName,'''','''''')+''','", restore);
+            Assert.Contains("[fName]=CASE WHEN PATINDEX('%.%',PhysicalName)<=0 THEN PhysicalName ELSE LEFT(", restore);
+            Assert.Contains("[fExt]=CASE WHEN PATINDEX('%.%',PhysicalName)<=0 THEN NULL ELSE RIGHT(", restore);
+
+            // DATA is added to the setup root alone, inside its IF block; DefaultData names the data folder itself.
+            var paths = depot.DefaultPathsFromInctance();
+            Assert.Single(Regex.Matches(paths, @"\+'\\DATA'"));
+            Assert.InRange(paths.IndexOf(@"+'\DATA'"), paths.IndexOf("N'SQLDataRoot'"), paths.IndexOf(" END "));
         }
 
         [Theory]

@@ -105,6 +105,20 @@ namespace Tests
                 Assert.Equal(1, await restoreBases.RestoreAsync(CancellationToken.None, server.ConnectionString, depot));
                 Assert.Contains(rates, rate => rate > 0 && rate < 100);
                 Assert.Equal(100, rates.Last());
+
+                // Once the restore runs, the server takes no new connection, so the progress query
+                // fails; the item still ends as its restore does.
+                var run = restoreBases.RestoreAsync(CancellationToken.None, server.ConnectionString + ";Pooling=False;Connect Timeout=1", depot);
+                using (var query = new Query(server.ConnectionString, 15))
+                {
+                    while (query.GetDataSet(depot.RestoreBaseProgressPersent()).Tables[0].Rows.Count == 0)
+                    {
+                        await Task.Delay(20);
+                    }
+                }
+                server.Dispose();
+                Assert.Equal(1, await run);
+                Assert.Equal((EBaseRestore.Success, 1, 0), (restoreBases.List[0].Status, restoreBases.CountBasesRestoreSuccess, restoreBases.CountBasesRestoreError));
             }
         }
 
@@ -120,6 +134,16 @@ namespace Tests
                 Assert.Contains(restoreBases.List[0].Status, new[] { EBaseRestore.Cancel, EBaseRestore.Skip });
                 Assert.Equal(EBaseRestore.Skip, restoreBases.List[1].Status);
                 Assert.Null(server.Catalog.Find("Shop"));
+
+                // Cancelled after the existence check, before the restore statement is sent.
+                var beforeRestore = new CancellationTokenSource();
+                restoreBases.List[0].PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == "BaseRestoreMode" && ((RestoreBase)sender).BaseRestoreMode != EBaseRestoreMode.Unknown) beforeRestore.Cancel();
+                };
+                Assert.Equal(0, await restoreBases.RestoreAsync(beforeRestore.Token, server.ConnectionString, depot));
+                Assert.Equal(new[] { EBaseRestore.Skip, EBaseRestore.Skip }, restoreBases.List.Select(i => i.Status));
+                Assert.Equal((0, 2), (restoreBases.CountBasesRestoreSuccess, restoreBases.CountBasesRestoreSkip));
             }
         }
 

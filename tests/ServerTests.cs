@@ -48,7 +48,7 @@ namespace Tests
                 server.Catalog.Registry["DefaultLog"] = "/log";
                 server.Catalog.Properties["ProductVersion"] = "10.0.5500.0";
                 instance.Init(server.ConnectionString, null);
-                Assert.Equal((@"/data\DATA", "/log"), (instance.PathData, instance.PathLog));
+                Assert.Equal(("/data", "/log"), (instance.PathData, instance.PathLog));
                 Assert.Equal("10.0.5500.0", instance.ServerProperties["ProductVersion"]);
                 Assert.False(instance.ServerProperties.ContainsKey("IsHadrEnabled"));
             }

@@ -44,7 +44,7 @@ namespace quaveriaSql
                 queryDepot.Init(connectionstring);
             }
             // Each GetDataSet call opens and closes its own connection.
-            var query = new Query(connectionstring, 15);
+            using var query = new Query(connectionstring, 15);
             var defaultPathsSql = queryDepot.DefaultPathsFromInctance();
             var serverProperties = queryDepot.ServerProperties();
             // Only the first result set is read, and its first row must exist, since an empty

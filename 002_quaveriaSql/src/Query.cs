@@ -118,11 +118,15 @@ namespace quaveriaSql
         public DataSet GetDataSet(string query)
         {
             Open();
-            var dataTable = GetData(query);
-            // Close is not reached if GetData throws, but the next Open closes the connection
-            // first.
-            Close();
-            return dataTable;
+            // The finally block closes the connection even when the query fails.
+            try
+            {
+                return GetData(query);
+            }
+            finally
+            {
+                Close();
+            }
         }
 
         /// <summary>
@@ -133,15 +137,22 @@ namespace quaveriaSql
         public string GetScalar(string query)
         {
             Open();
-            using (var dataSet = GetData(query))
+            try
             {
-                // Closing before reading is possible because the DataSet already holds the data,
-                // apart from the connection.
+                using (var dataSet = GetData(query))
+                {
+                    // Closing before reading is possible because the DataSet already holds the data,
+                    // apart from the connection.
+                    Close();
+                    // The first column of the first row is returned; an empty result throws, and a
+                    // NULL value becomes an empty string.
+                    var results = dataSet.Tables[0].Rows[0][0].ToString();
+                    return results;
+                }
+            }
+            finally
+            {
                 Close();
-                // The first column of the first row is returned; an empty result throws, and a
-                // NULL value becomes an empty string.
-                var results = dataSet.Tables[0].Rows[0][0].ToString();
-                return results;
             }
         }
 
@@ -149,10 +160,18 @@ namespace quaveriaSql
         {
             Open();
             // CommandTimeout is in seconds, for example 15 when the object is built by
-            // Instance.Init.
-            var cmd = new SqlCommand(query, Cnn) {CommandTimeout = ExecTimeout};
-            cmd.ExecuteNonQuery();
-            Close();
+            // Instance.Init. The finally block closes the connection even when the command fails.
+            try
+            {
+                using (var cmd = new SqlCommand(query, Cnn) {CommandTimeout = ExecTimeout})
+                {
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            finally
+            {
+                Close();
+            }
         }
 
         public async Task AsyncExec(string query, CancellationToken cancellationToken)

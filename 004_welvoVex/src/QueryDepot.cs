@@ -220,6 +220,7 @@ namespace welvoVex
                 + " , N'Software\\Microsoft\\MSSQLServer\\Setup' "
                 + " , N'SQLDataRoot' "
                 + " , @PathData OUTPUT; "
+                + " IF @PathData IS NOT NULL SET @PathData=@PathData+'\\DATA' "
                 + " END "
                 + " EXEC MASTER.dbo.xp_instance_regread "
                 + " N'HKEY_LOCAL_MACHINE' "
@@ -231,7 +232,6 @@ namespace welvoVex
                 + " , N'Software\\Microsoft\\MSSQLServer\\MSSQLServer' "
                 + " , N'BackupDirectory' "
                 + " , @PathBackup OUTPUT; "
-                + " IF @PathData IS NOT NULL SET @PathData=@PathData+'\\DATA' "
                 + " SELECT @PathData AS PathData, ISNULL(@PathLog,@PathData) AS PathLog, @PathBackup AS PathBackup; ";
         }
 
@@ -560,8 +560,8 @@ namespace welvoVex
             // Splits at the first dot: Sales.mdf gives fName Sales and fExt mdf, and a.b.mdf gives
             // fName a and fExt b.mdf. Suffixes are later placed between these two parts.
             sql.AppendLine(@"UPDATE @Filelistonly_Split SET");
-            sql.AppendLine("\t [fName]=CASE WHEN PATINDEX('%.%',PhysicalName) IS NULL THEN PhysicalName ELSE LEFT(PhysicalName,PATINDEX('%.%',PhysicalName)-1) END");
-            sql.AppendLine("\t,[fExt]=CASE WHEN PATINDEX('%.%',PhysicalName) IS NULL THEN NULL ELSE RIGHT(PhysicalName,LEN(PhysicalName)-PATINDEX('%.%',PhysicalName)) END");
+            sql.AppendLine("\t [fName]=CASE WHEN PATINDEX('%.%',PhysicalName)<=0 THEN PhysicalName ELSE LEFT(PhysicalName,PATINDEX('%.%',PhysicalName)-1) END");
+            sql.AppendLine("\t,[fExt]=CASE WHEN PATINDEX('%.%',PhysicalName)<=0 THEN NULL ELSE RIGHT(PhysicalName,LEN(PhysicalName)-PATINDEX('%.%',PhysicalName)) END");
 
             sql.AppendLine(@"");
 
@@ -624,13 +624,14 @@ namespace welvoVex
             sql.AppendLine(@"WHILE @@FETCH_STATUS = 0 BEGIN");
             // Type L rows are log files and go to pathLdf; every other type, including data and
             // full-text files, goes to pathMdf. The path is escaped twice for the same
-            // nested-literal reason as the backup file name.
+            // nested-literal reason as the backup file name, and the logical and file names read
+            // from the backup have their quotes doubled as they enter @SQL.
             sql.AppendLine(@"IF @Type='L' BEGIN");
             sql.AppendLine(@"SET @SQL=@SQL+'");
-            sql.AppendLine(@"MOVE N'''+@LogicalName+''' TO N''" + EscapeLiteral(EscapeLiteral(pathLdf)) + @"'+@PhysicalName+''','");
+            sql.AppendLine(@"MOVE N'''+REPLACE(@LogicalName,'''','''''')+''' TO N''" + EscapeLiteral(EscapeLiteral(pathLdf)) + @"'+REPLACE(@PhysicalName,'''','''''')+''','");
             sql.AppendLine(@"END ELSE BEGIN");
             sql.AppendLine(@"SET @SQL=@SQL+'");
-            sql.AppendLine(@"MOVE N'''+@LogicalName+''' TO N''" + EscapeLiteral(EscapeLiteral(pathMdf)) + @"'+@PhysicalName+''','");
+            sql.AppendLine(@"MOVE N'''+REPLACE(@LogicalName,'''','''''')+''' TO N''" + EscapeLiteral(EscapeLiteral(pathMdf)) + @"'+REPLACE(@PhysicalName,'''','''''')+''','");
             sql.AppendLine(@"END");
             sql.AppendLine(@"FETCH FROM cursor_restore INTO @LogicalName, @PhysicalName, @Type");
             sql.AppendLine(@"END CLOSE cursor_restore DEALLOCATE cursor_restore");

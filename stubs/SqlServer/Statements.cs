@@ -120,16 +120,12 @@ namespace SqlServerStandIn
         {
             string data, log, backup;
             catalog.Registry.TryGetValue("DefaultData", out data);
-            if (data == null)
-            {
-                catalog.Registry.TryGetValue("SQLDataRoot", out data);
-            }
-            catalog.Registry.TryGetValue("DefaultLog", out log);
-            catalog.Registry.TryGetValue("BackupDirectory", out backup);
-            if (data != null)
+            if (data == null && catalog.Registry.TryGetValue("SQLDataRoot", out data) && data != null)
             {
                 data += "\\DATA";
             }
+            catalog.Registry.TryGetValue("DefaultLog", out log);
+            catalog.Registry.TryGetValue("BackupDirectory", out backup);
             var paths = new ResultSet(("PathData", 'n'), ("PathLog", 'n'), ("PathBackup", 'n'));
             paths.Rows.Add(new object[] { data, log ?? data, backup });
             answer.Results.Add(paths);
@@ -209,7 +205,7 @@ namespace SqlServerStandIn
         {
             var fileName = Path(Regex.Match(text, @"RESTORE HEADERONLY FROM DISK = N''((?:[^']|'''')*)'''\)").Groups[1].Value.Replace("''''", "'"));
             var name = UnName(UnLiteral(Regex.Match(text, @"SET @SQL='RESTORE DATABASE \[(.*?)\] FROM DISK = N''").Groups[1].Value));
-            var moves = Regex.Matches(text, @"TO N''((?:[^']|'''')*)'\+@PhysicalName");
+            var moves = Regex.Matches(text, @"TO N''((?:[^']|'''')*)'\+REPLACE\(@PhysicalName");
             var pathLdf = Path(moves[0].Groups[1].Value.Replace("''''", "'") + "/");
             var pathMdf = Path(moves[1].Groups[1].Value.Replace("''''", "'") + "/");
 

@@ -16,7 +16,7 @@ namespace zalneVex.Model
             byte[] byteHash = objHashMd5.ComputeHash(ASCIIEncoding.ASCII.GetBytes(strTempKey));
             objDes.Key = byteHash;
             objDes.Mode = CipherMode.ECB;
-            byte[] byteBuff = ASCIIEncoding.ASCII.GetBytes(strToEncrypt);
+            byte[] byteBuff = Encoding.UTF8.GetBytes(strToEncrypt);
             return Convert.ToBase64String(objDes.CreateEncryptor().
             TransformFinalBlock(byteBuff, 0, byteBuff.Length));
         }
@@ -35,7 +35,7 @@ namespace zalneVex.Model
             objDes.Key = byteHash;
             objDes.Mode = CipherMode.ECB;
             byte[] byteBuff = Convert.FromBase64String(strEncrypted);
-            string strDecrypted = ASCIIEncoding.ASCII.GetString(objDes.CreateDecryptor().TransformFinalBlock(byteBuff, 0, byteBuff.Length));
+            string strDecrypted = Encoding.UTF8.GetString(objDes.CreateDecryptor().TransformFinalBlock(byteBuff, 0, byteBuff.Length));
             return strDecrypted;
         }
 

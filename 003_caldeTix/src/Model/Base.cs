@@ -74,8 +74,10 @@ namespace caldeTix.Model {
         }
 
         public void IndexListLoad() {
-            // Cleared first so that a reload replaces the list instead of appending to it.
+            // Cleared first so that a reload replaces the list instead of appending to it; the
+            // flag goes with it until the list is whole again.
             this.IndexList.Clear();
+            this.IndexListLoaded = false;
 
             using (Query query = new Query(this._connectionstring, 15)) {
                 DataTable dt = query.GetDataSet(this._queryDepot.IndexStatistic(this.Name)).Tables[0];
@@ -111,7 +113,7 @@ namespace caldeTix.Model {
             }
 
             // Set only after every row is added; if the query or a conversion throws, the flag
-            // keeps its earlier value.
+            // stays false.
             this.IndexListLoaded = true;
         }
 

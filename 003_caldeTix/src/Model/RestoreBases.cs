@@ -125,15 +125,20 @@ namespace caldeTix.Model
 							var ctRestoreAsyncPercent = RestoreAsyncPercent(ctTcsPersent.Token, restoreBase, connectionstring, queryDepot);
 
 							// The poller loops until its token is cancelled, so normally the
-							// restore task finishes first. If the first task to finish has a
-							// fault, its first inner exception is rethrown so the catch clauses
-							// see its real type.
+							// restore task finishes first. A poller that fails first, on a
+							// progress query, leaves the wait to the restore task. If the restore
+							// has a fault, its first inner exception is rethrown so the catch
+							// clauses see its real type; if it was cancelled, the item is skipped.
 							var result = await Task.WhenAny(tkRestorePercent, ctRestoreAsyncPercent);
+							if (result != tkRestorePercent)
+								result = await Task.WhenAny(tkRestorePercent);
 
-							// Stops the progress poller once either task ends.
+							// Stops the progress poller once the restore task ends.
 							ctTcsPersent.Cancel();
 							if (result.Exception != null)
 								throw result.Exception.Flatten().InnerExceptions[0];
+							if (result.IsCanceled)
+								throw new TaskCanceledException(result);
 
 							countRestoreBases++;
 							restoreBase.Status = EBaseRestore.Success;

@@ -357,22 +357,22 @@ namespace garmeVex.ViewModel
                     break;
                 case EMessageType.Question:
                     IconSource = "../Images/quest32.png";
-                    TitleDefault = "Exception";
+                    TitleDefault = "Question";
                     MinWidth = 300;
                     break;
                 case EMessageType.QuestionCancel:
                     IconSource = "../Images/quest32.png";
-                    TitleDefault = "Exception";
+                    TitleDefault = "Question";
                     MinWidth = 400;
                     break;
                 case EMessageType.QuestionGrave:
                     IconSource = "../Images/questGrave32.png";
-                    TitleDefault = "Exception";
+                    TitleDefault = "Question";
                     MinWidth = 300;
                     break;
                 case EMessageType.QuestionGraveCancel:
                     IconSource = "../Images/questGrave32.png";
-                    TitleDefault = "Exception";
+                    TitleDefault = "Question";
                     MinWidth = 400;
                     break;
                 // Any other value gets the empty icon, the title Message and a 200 minimum width.

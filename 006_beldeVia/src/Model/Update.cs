@@ -109,6 +109,10 @@ namespace beldeVia.Model
                         State = UpdateState.FindYes;
                     }
                 }
+                else
+                {
+                    State = UpdateState.FindNo;
+                }
             }
             catch (Exception e)
             {
