@@ -33,8 +33,7 @@ namespace caldeTix.Model {
 
         public int Fragmentation { get; set; }
 
-        public Index(string connectionstring, QueryDepot queryDepot, String baseName, string tableSchema, int tableId, string tableName, int indexId, string indexName, string indexType, int sizeKb, int fragmentation)
-            : base() {
+        public Index(string connectionstring, QueryDepot queryDepot, String baseName, string tableSchema, int tableId, string tableName, int indexId, string indexName, string indexType, int sizeKb, int fragmentation) {
             this._connectionstring = connectionstring;
             this._queryDepot = queryDepot;
 

@@ -11,7 +11,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using quaveria = welvoVex.Jam;
 using quaveriaSql;
 using garmeVex;
 using garmeVex.ViewModel.Jam;
@@ -23,7 +22,7 @@ namespace caldeTix.Model {
         /// Backs FullFileName; FilePath, FileName and DefaultBaseName are recomputed from it on
         /// every read.
         /// </summary>
-        private string _fillFileName;
+        private string _fullFileName;
         private string _pathMdf;
         private string _pathLdf;
         private bool _isSelected;
@@ -128,9 +127,7 @@ namespace caldeTix.Model {
             get {
                 // Recomputed from FullFileName on every read, e.g. "D:\Bak\Sales.bak" gives
                 // "D:\Bak" before the backslash is added.
-                String result = Path.GetDirectoryName(this.FullFileName);
-                result = welvoVex.Jam.IO_Path_AddBackslash(result);
-                return result;
+                return welvoVex.Jam.IO_Path_AddBackslash(Path.GetDirectoryName(this.FullFileName));
             }
         }
 
@@ -139,15 +136,15 @@ namespace caldeTix.Model {
         }
 
         public string FullFileName {
-            get { return _fillFileName; }
+            get { return _fullFileName; }
             set {
                 // Only an equal non-null value is skipped. Changing the file does not update
                 // BaseName or Status, so a name taken from the old file stays.
-                if (_fillFileName != null && _fillFileName.Equals(value)) {
+                if (_fullFileName != null && _fullFileName.Equals(value)) {
                     return;
                 }
 
-                _fillFileName = value;
+                _fullFileName = value;
                 this.RaisePropertyChanged("FullFileName");
             }
         }

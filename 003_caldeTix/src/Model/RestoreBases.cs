@@ -105,8 +105,7 @@ namespace caldeTix.Model
 							// A scalar of exactly "0" means the database is absent, giving Add.
 							// Any other text gives Overwrite. Both modes run the same restore
 							// statement.
-							var baseExists = (qInstance.GetScalar(queryDepot.BaseExistsInInstance(restoreBase.BaseName)) == "0") ? EBaseRestoreMode.Add : EBaseRestoreMode.Overwrite;
-							restoreBase.BaseRestoreMode = baseExists;
+							restoreBase.BaseRestoreMode = (qInstance.GetScalar(queryDepot.BaseExistsInInstance(restoreBase.BaseName)) == "0") ? EBaseRestoreMode.Add : EBaseRestoreMode.Overwrite;
 
 							string sqlRestoreBase;
 							switch (restoreBase.BaseRestoreMode)
@@ -120,21 +119,21 @@ namespace caldeTix.Model
 									throw new ArgumentOutOfRangeException();
 							}
 
-							var ctTcsPersent = new CancellationTokenSource();
-							Task tkRestorePercent = qRestoreBases.AsyncExec(sqlRestoreBase, ct);
-							var ctRestoreAsyncPercent = RestoreAsyncPercent(ctTcsPersent.Token, restoreBase, connectionstring, queryDepot);
+							var ctsPercent = new CancellationTokenSource();
+							Task tkRestore = qRestoreBases.AsyncExec(sqlRestoreBase, ct);
+							var tkPercent = RestoreAsyncPercent(ctsPercent.Token, restoreBase, connectionstring, queryDepot);
 
 							// The poller loops until its token is cancelled, so normally the
 							// restore task finishes first. A poller that fails first, on a
 							// progress query, leaves the wait to the restore task. If the restore
 							// has a fault, its first inner exception is rethrown so the catch
 							// clauses see its real type; if it was cancelled, the item is skipped.
-							var result = await Task.WhenAny(tkRestorePercent, ctRestoreAsyncPercent);
-							if (result != tkRestorePercent)
-								result = await Task.WhenAny(tkRestorePercent);
+							var result = await Task.WhenAny(tkRestore, tkPercent);
+							if (result != tkRestore)
+								result = await Task.WhenAny(tkRestore);
 
 							// Stops the progress poller once the restore task ends.
-							ctTcsPersent.Cancel();
+							ctsPercent.Cancel();
 							if (result.Exception != null)
 								throw result.Exception.Flatten().InnerExceptions[0];
 							if (result.IsCanceled)
@@ -198,10 +197,9 @@ namespace caldeTix.Model
 				while (!ct.IsCancellationRequested)
 				{
 					var percent = await qPercent.AsyncGetScalar(queryDepot.RestoreBaseProgressPersent(), ct);
-					string percentStr = percent;
 
 					float cnvFloat;
-					if (float.TryParse(percentStr, out cnvFloat))
+					if (float.TryParse(percent, out cnvFloat))
 						restoreBase.SetStatusPercent(cnvFloat);
 
 					await Task.Delay(1000, ct);

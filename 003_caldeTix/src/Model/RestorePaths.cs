@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using quaveria = welvoVex.Jam;
 using quaveriaSql;
 using garmeVex.ViewModel.Jam;
 
@@ -57,7 +56,7 @@ namespace caldeTix.Model {
         }
     }
 
-    public class RestorePaths : garmeVex.ViewModel.Jam.BaseModel {
+    public class RestorePaths : BaseModel {
 
         private Bases _bases;
         private Instance _instance;
@@ -94,12 +93,12 @@ namespace caldeTix.Model {
                     // Passed through IO_Path_AddBackslash and ToUpper, the same steps used for
                     // file folders below, so a file lying in the default folder finds this entry
                     // and is recorded on it.
-                    string path = quaveria.IO_Path_AddBackslash(this._instance.PathData).ToUpper();
+                    string path = welvoVex.Jam.IO_Path_AddBackslash(this._instance.PathData).ToUpper();
                     this.PathDatas.Add(new RestorePath(path, true));
                 }
 
                 if (!string.IsNullOrEmpty(this._instance.PathLog)) {
-                    string path = quaveria.IO_Path_AddBackslash(this._instance.PathLog).ToUpper();
+                    string path = welvoVex.Jam.IO_Path_AddBackslash(this._instance.PathLog).ToUpper();
                     this.PathLogs.Add(new RestorePath(path, true));
                 }
             }
@@ -111,7 +110,7 @@ namespace caldeTix.Model {
                 foreach (BaseFile itemBFile in itemBase.BaseFileList) {
                     // GetDirectoryName drops the file name, e.g. "d:\sql\db1.mdf" gives "d:\sql",
                     // which then gets the same normalising as the defaults.
-                    string pathData = quaveria.IO_Path_AddBackslash(Path.GetDirectoryName(itemBFile.FullFileName)).ToUpper();
+                    string pathData = welvoVex.Jam.IO_Path_AddBackslash(Path.GetDirectoryName(itemBFile.FullFileName)).ToUpper();
 
                     // Any other FileType value is ignored.
                     switch (itemBFile.FileType) {
