@@ -146,8 +146,7 @@ namespace quaveriaSql
                     Close();
                     // The first column of the first row is returned; an empty result throws, and a
                     // NULL value becomes an empty string.
-                    var results = dataSet.Tables[0].Rows[0][0].ToString();
-                    return results;
+                    return dataSet.Tables[0].Rows[0][0].ToString();
                 }
             }
             finally

@@ -32,21 +32,21 @@ namespace welvoVex
             // connection even when ExecuteScalar throws.
             using (var conn = new SqlConnection(connectionstring))
             {
-                using (var semvercmd = new SqlCommand("SELECT SERVERPROPERTY('ProductVersion')", conn))
+                using (var versioncmd = new SqlCommand("SELECT SERVERPROPERTY('ProductVersion')", conn))
                 {
-                    using (var edimecmd = new SqlCommand("SELECT SERVERPROPERTY('EngineEdition')", conn))
+                    using (var editioncmd = new SqlCommand("SELECT SERVERPROPERTY('EngineEdition')", conn))
                     {
                         // ProductVersion comes back as dotted text such as 10.50.1600.1, and
                         // EngineEdition as an integer, so both are turned into strings before
                         // being matched.
                         conn.Open();
-                        var semver = semvercmd.ExecuteScalar().ToString();
-                        var edimever = edimecmd.ExecuteScalar().ToString();
+                        var version = versioncmd.ExecuteScalar().ToString();
+                        var edition = editioncmd.ExecuteScalar().ToString();
                         conn.Close();
                         // The unconditional break at the end of the body means only the first
                         // dotted segment, the major version, is examined; the loop never reaches a
                         // second segment.
-                        foreach (var i in semver.Split('.'))
+                        foreach (var i in version.Split('.'))
                         {
                             switch (i)
                             {
@@ -58,9 +58,9 @@ namespace welvoVex
                                 // to 2008R2.
                                 case "10":
                                     {
-                                        if (semver.Split('.').Count() >= 2)
+                                        if (version.Split('.').Count() >= 2)
                                         {
-                                            switch (semver.Split('.')[1])
+                                            switch (version.Split('.')[1])
                                             {
                                                 case "0":
                                                 case "00": ServerVersion = EServerVersion.Version2008; break;
@@ -84,7 +84,7 @@ namespace welvoVex
                         // Integer codes 1 to 5 map to Personal, Standard, Enterprise, Express and
                         // Azure; the zero-padded spellings are accepted too, and any other code,
                         // including a null result turned into an empty string, becomes Other.
-                        switch (edimever)
+                        switch (edition)
                         {
                             case "1":
                             case "01": EngineEdition = EEngineEdition.Personal; break;

@@ -12,8 +12,7 @@ namespace zalneVex.Model
         {
             TripleDESCryptoServiceProvider objDes = new TripleDESCryptoServiceProvider();
             MD5CryptoServiceProvider objHashMd5 = new MD5CryptoServiceProvider();
-            string strTempKey = strKey;
-            byte[] byteHash = objHashMd5.ComputeHash(ASCIIEncoding.ASCII.GetBytes(strTempKey));
+            byte[] byteHash = objHashMd5.ComputeHash(ASCIIEncoding.ASCII.GetBytes(strKey));
             objDes.Key = byteHash;
             objDes.Mode = CipherMode.ECB;
             byte[] byteBuff = Encoding.UTF8.GetBytes(strToEncrypt);
@@ -30,13 +29,11 @@ namespace zalneVex.Model
         {
             TripleDESCryptoServiceProvider objDes = new TripleDESCryptoServiceProvider();
             MD5CryptoServiceProvider objHashMd5 = new MD5CryptoServiceProvider();
-            string strTempKey = strKey;
-            byte[] byteHash = objHashMd5.ComputeHash(ASCIIEncoding.ASCII.GetBytes(strTempKey));
+            byte[] byteHash = objHashMd5.ComputeHash(ASCIIEncoding.ASCII.GetBytes(strKey));
             objDes.Key = byteHash;
             objDes.Mode = CipherMode.ECB;
             byte[] byteBuff = Convert.FromBase64String(strEncrypted);
-            string strDecrypted = Encoding.UTF8.GetString(objDes.CreateDecryptor().TransformFinalBlock(byteBuff, 0, byteBuff.Length));
-            return strDecrypted;
+            return Encoding.UTF8.GetString(objDes.CreateDecryptor().TransformFinalBlock(byteBuff, 0, byteBuff.Length));
         }
 
         public static string Decrypt(string strEncrypted)
