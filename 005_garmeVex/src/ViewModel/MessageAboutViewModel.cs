@@ -23,8 +23,6 @@ namespace garmeVex.ViewModel
 
         public MessageAboutViewModel(string appname, string autor, string email, string donation)
         {
-            CommandSink = new CommandSink();
-
             AppName = appname;
             Autor = autor;
             Email = email;

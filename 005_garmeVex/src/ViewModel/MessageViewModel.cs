@@ -152,9 +152,7 @@ namespace garmeVex.ViewModel
             MessageView mv = new MessageView(mvm);
             // Blocks until the box closes, then yields true for Yes, false for No and null for
             // Close.
-            bool? dialogResult = mv.ShowModalDialog(owner);
-
-            return dialogResult;
+            return mv.ShowModalDialog(owner);
         }
     }
 

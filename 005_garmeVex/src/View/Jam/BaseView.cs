@@ -128,12 +128,10 @@ namespace garmeVex.View.Jam
                     return;
                 }
 
-                var obj = nm.Obj as BaseViewModel.NotifyInfoHelper;
-                if (obj != null)
+                var info = nm.Obj as BaseViewModel.NotifyInfoHelper;
+                if (info != null)
                 {
-                    var noth = obj as BaseViewModel.NotifyInfoHelper;
-
-                    Msg.ShowInfo(noth.Text);
+                    Msg.ShowInfo(info.Text);
                     // Marked processed so that any later handler that also matches leaves it
                     // alone.
                     nm.IsProcessed = true;
@@ -165,12 +163,10 @@ namespace garmeVex.View.Jam
                     return;
                 }
 
-                var obj = nm.Obj as BaseViewModel.NotifyInfoHelper;
-                if (obj != null)
+                var info = nm.Obj as BaseViewModel.NotifyInfoHelper;
+                if (info != null)
                 {
-                    var noth = obj as BaseViewModel.NotifyInfoHelper;
-
-                    Msg.ShowWarning(noth.Text);
+                    Msg.ShowWarning(info.Text);
                     nm.IsProcessed = true;
                     return;
                 }
@@ -198,12 +194,10 @@ namespace garmeVex.View.Jam
                     return;
                 }
 
-                var obj = nm.Obj as BaseViewModel.NotifyInfoHelper;
-                if (obj != null)
+                var info = nm.Obj as BaseViewModel.NotifyInfoHelper;
+                if (info != null)
                 {
-                    var noth = obj as BaseViewModel.NotifyInfoHelper;
-
-                    Msg.ShowError(noth.Text);
+                    Msg.ShowError(info.Text);
                     nm.IsProcessed = true;
                     return;
                 }
@@ -231,13 +225,11 @@ namespace garmeVex.View.Jam
                     return;
                 }
 
-                var obj = nm.Obj as BaseViewModel.NotifyInfoHelper;
-                if (obj != null)
+                var info = nm.Obj as BaseViewModel.NotifyInfoHelper;
+                if (info != null)
                 {
-                    var noth = obj as BaseViewModel.NotifyInfoHelper;
-
                     // Exception notices carry both the exception and an explanatory text.
-                    Msg.ShowException(noth.Exception, noth.Text);
+                    Msg.ShowException(info.Exception, info.Text);
                     nm.IsProcessed = true;
                     return;
                 }
@@ -261,8 +253,8 @@ namespace garmeVex.View.Jam
             // active window, since GetActiveWindow yields only a handle.
             if (owner == null)
             {
-                WindowInteropHelper wndPadre = new WindowInteropHelper(this);
-                wndPadre.Owner = GetActiveWindow();
+                WindowInteropHelper interopHelper = new WindowInteropHelper(this);
+                interopHelper.Owner = GetActiveWindow();
             }
             else
             {

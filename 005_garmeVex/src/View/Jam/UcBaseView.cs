@@ -48,8 +48,8 @@ namespace garmeVex.View.Jam
                 return;
             }
 
-            var noth = nm.Obj as BaseViewModel.NotifyInfoHelper;
-            if (noth == null)
+            var info = nm.Obj as BaseViewModel.NotifyInfoHelper;
+            if (info == null)
             {
                 return;
             }
@@ -57,16 +57,16 @@ namespace garmeVex.View.Jam
             switch (nm.Notification)
             {
                 case "MessageInfo":
-                    Msg.ShowInfo(noth.Text);
+                    Msg.ShowInfo(info.Text);
                     break;
                 case "MessageWarning":
-                    Msg.ShowWarning(noth.Text);
+                    Msg.ShowWarning(info.Text);
                     break;
                 case "MessageError":
-                    Msg.ShowError(noth.Text);
+                    Msg.ShowError(info.Text);
                     break;
                 case "MessageException":
-                    Msg.ShowException(noth.Exception, noth.Text);
+                    Msg.ShowException(info.Exception, info.Text);
                     break;
                 default:
                     return;
