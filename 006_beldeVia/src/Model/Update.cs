@@ -224,7 +224,7 @@ namespace beldeVia.Model
                             ver2 = string.Empty,
                             ver3 = string.Empty,
                             ver4 = string.Empty,
-                            fashdate = string.Empty,
+                            date = string.Empty,
                             fullFileName = string.Empty,
                             fileCheckSum = string.Empty,
                             allowUse = string.Empty,
@@ -248,7 +248,7 @@ namespace beldeVia.Model
                         }
                         if (xmlVersionItem.Attributes["date"] != null)
                         {
-                            fashdate = xmlVersionItem.Attributes["date"].Value;
+                            date = xmlVersionItem.Attributes["date"].Value;
                         }
                         XmlNode xmlItem = xmlVersionItem.SelectSingleNode("fullfilename");
                         if (xmlItem != null)
@@ -271,7 +271,7 @@ namespace beldeVia.Model
                             note = xmlItem.InnerText;
                         }
 
-                        var appVerForUpdate = new AppVersionForUpdate(ver1, ver2, ver3, ver4, fashdate, fullFileName, fileCheckSum, allowUse,
+                        var appVerForUpdate = new AppVersionForUpdate(ver1, ver2, ver3, ver4, date, fullFileName, fileCheckSum, allowUse,
                             note);
                         if (appVerForUpdate.IssuccessfullyDecoded)
                         {

@@ -88,12 +88,12 @@ namespace beldeVia.Model
             }
             FileCheckSum = fileCheckSum;
 
-            VersionInfoAllowUse visua;
-            if (!Enum.TryParse(allowUse, true, out visua))
+            VersionInfoAllowUse allowUseValue;
+            if (!Enum.TryParse(allowUse, true, out allowUseValue))
             {
                 return;
             }
-            AllowUse = visua;
+            AllowUse = allowUseValue;
             Note = note;
 
             IssuccessfullyDecoded = true;
